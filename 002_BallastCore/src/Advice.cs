@@ -42,6 +42,6 @@ public sealed record Advice
     /// <summary>Eligible to be sent home when the machine crosses into pressure — the queue half
     /// of the same decision, stated as data rather than re-derived from mechanism.</summary>
     public bool IsAppTarget =>
-        Kind is AdviceKind.AppReclaim or AdviceKind.AppWaste &&
+        Kind is AdviceKind.Quit or AdviceKind.Restart &&
         QuitName is not null && QuitProcesses.Count > 0;
 }

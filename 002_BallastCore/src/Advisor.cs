@@ -237,7 +237,7 @@ public static class Advisor
                     : "."),
                 Severity = c.growing || pressure > Pressure.Normal
                     ? Severity.Warning : Severity.Info,
-                Kind = !c.group.CanQuit ? AdviceKind.InformationalOnly
+                Kind = !c.group.CanQuit ? AdviceKind.None
                      : restart ? AdviceKind.Restart
                      : AdviceKind.Quit,
                 QuitName = c.group.Name,

@@ -102,11 +102,11 @@ public sealed class Cleaner
         _folders = folders;
         _ops = ops;
         _logPath = logPath;
-        // Experimental targets are always included, so the guard accepts every target a selection
+        // Dependency targets are always included, so the guard accepts every target a selection
         // could contain, whatever the scan showed.
         _guard = new DeletionGuard(
             folders.Home,
-            CleanupTarget.All(folders, includeExperimental: true),
+            CleanupTarget.All(folders, includeDependencies: true),
             ops.IsLink);
     }
 

@@ -1,24 +1,5 @@
 namespace Ballast.Core;
 
-/// <summary>How the size of a target is worked out.</summary>
-public enum ShapeKind
-{
-    /// <summary>A single folder, sized in full.</summary>
-    Directory,
-    /// <summary>The files inside a folder, each judged on its own.</summary>
-    Contents,
-    /// <summary>The folders in one folder, so each stays on its own line.</summary>
-    Children,
-    /// <summary>Folders found anywhere under a place, by name.</summary>
-    Search,
-    /// <summary>Folders found a fixed number of levels under a place.</summary>
-    Nested,
-    /// <summary>Entries listed by an inventory, such as emulators or system images.</summary>
-    Inventory,
-    /// <summary>The Recycle Bin, asked for through a system call.</summary>
-    RecycleBin,
-}
-
 /// <summary>One thing the scan may look at.</summary>
 /// <remarks>
 /// The scanner knows nothing about npm, Next.js or any other name –

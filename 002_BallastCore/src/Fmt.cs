@@ -14,7 +14,7 @@ public static class Fmt
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     /// <summary>Binary sizes with whole numbers or one decimal: "2.4 GB", "640 MB".</summary>
-    public static string Bytes(ulong value) => Bytes((double)value);
+    public static string Bytes(this ulong value) => Bytes((double)value);
 
     public static string Bytes(double value)
     {

@@ -45,8 +45,8 @@ public sealed class HeadsUpPolicy
 
     public HeadsUpDecision Observe(Pressure pressure, bool isVisible, DateTime now)
     {
-        // Relies on Pressure's ordering: everything at or below Moderate counts as calm.
-        if (pressure <= Pressure.Moderate)
+        // Relies on Pressure's ordering: everything at or below Normal counts as calm.
+        if (pressure <= Pressure.Normal)
         {
             _strainedSamples = 0;
             _calmSamples++;

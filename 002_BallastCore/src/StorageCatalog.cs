@@ -39,8 +39,6 @@ public enum StorageGroup
     Files,
 }
 
-public enum StorageSort { Size, Name, Oldest }
-
 public enum CleanupAction
 {
     RemovePath,
