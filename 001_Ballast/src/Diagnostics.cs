@@ -226,10 +226,10 @@ internal static class Diagnostics
         await monitor.SampleAsync();
         monitor.Storage.Preview(
         [
-            Sample("pinboard", "target", Risk.SafeToRegenerate, 21, "Inside Documents."),
-            Sample("partnerPortal", "admin\\.next", Risk.SafeToRegenerate, 5, "Kept.", holder: "bash"),
-            Sample("showroom", ".next", Risk.RebuildsSlowly, 4, "Rebuilt on the next build."),
-            Sample("npm", "_cacache", Risk.Unknown, 2, "Packages download again when needed."),
+            Sample("pinboard", "target", Risk.Safe, 21, "Inside Documents."),
+            Sample("partnerPortal", "admin\\.next", Risk.Safe, 5, "Kept.", holder: "bash"),
+            Sample("showroom", ".next", Risk.Review, 4, "Rebuilt on the next build."),
+            Sample("npm", "_cacache", Risk.Caution, 2, "Packages download again when needed."),
         ]);
 
         // Every surface is kept and re-shown rather than rebuilt, because the timer glyph is
@@ -309,7 +309,7 @@ internal static class Diagnostics
         Reason = reason,
         SizeBytes = gigabytes << 30,
         HeldBy = holder,
-        Group = StorageGroup.Safe,
+        Group = StorageGroup.Builds,
     };
 
     // One image per surface, so a run of the ui mode ends with something to look at rather

@@ -35,7 +35,7 @@ public sealed class BatteryViewModel : Observable
                 (BatteryState.Full, _) => "fully charged",
                 (BatteryState.Charging, var d) when d is not null => $"{d} until full",
                 (BatteryState.Charging, _) => "charging",
-                (BatteryState.PluggedInIdle, _) => "on power, not charging",
+                (BatteryState.PluggedIn, _) => "on power, not charging",
                 (_, var d) when d is not null => $"{d} left",
                 _ => "on battery",
             };
@@ -83,7 +83,7 @@ public sealed class BatteryViewModel : Observable
 
         // Any state but discharging shows the positive colour whatever the charge; on battery, 10%
         // or less is critical and 20% or less is a warning.
-        var meter = reading.State != BatteryState.Discharging ? Palette.Positive
+        var meter = reading.State != BatteryState.OnBattery ? Palette.Positive
                   : reading.Percent <= 10 ? Palette.Critical
                   : reading.Percent <= 20 ? Palette.Warning
                   : Palette.AppMemory;

@@ -21,12 +21,12 @@ public sealed record Suggestion(string Name, string Size, Command Quit);
 public sealed class HeadsUpViewModel : Observable
 {
     /// <summary>
-    /// Starts as an alert at high pressure, so a card shown before the first refresh already warns.
+    /// Starts as an alert at warning pressure, so a card shown before the first refresh already warns.
     /// </summary>
     private bool _isAlert = true;
     private string _headline = "";
     private string _detail = "";
-    private Pressure _pressure = Pressure.High;
+    private Pressure _pressure = Pressure.Warning;
     private IReadOnlyList<Suggestion> _suggestions = Array.Empty<Suggestion>();
 
     /// <summary>Drives <see cref="Glyph"/> and <see cref="Accent"/>; everything else is just text.</summary>

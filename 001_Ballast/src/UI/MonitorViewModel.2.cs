@@ -13,11 +13,11 @@ public sealed partial class MonitorViewModel
         {
             // A restart with no path to relaunch matches no case and does nothing, as do any other
             // kinds.
-            case AdviceKind.Tidy: QuitAsync(advice.QuitName ?? "That app", advice.QuitProcesses); break;
+            case AdviceKind.Quit: QuitAsync(advice.QuitName ?? "That app", advice.QuitProcesses); break;
             case AdviceKind.Restart when advice.RestartPath is { } path:
                 RestartAsync(advice.QuitName ?? "That app", advice.QuitProcesses, path);
                 break;
-            case AdviceKind.Caches: RequestPane(Pane.Storage); break;
+            case AdviceKind.OpenStorage: RequestPane(Pane.Storage); break;
         }
     }
 

@@ -214,7 +214,7 @@ public sealed partial class MonitorViewModel : Observable
     /// This is recomputed from the journal on every read. It covers the last 24 hours up to now.
     /// </summary>
     public PressureSummary? RecentPressure =>
-        _journal.Summary(since: DateTime.UtcNow.AddDays(-1), until: DateTime.UtcNow);
+        _journal.Summary(since: DateTime.UtcNow.AddDays(-1), now: DateTime.UtcNow);
 
     public bool HasRecentPressure => RecentPressure != null;
 

@@ -33,7 +33,7 @@ public sealed class AdviceItem : Observable
     public string Headline => _advice.Headline;
     public string Detail => _advice.Detail;
     public Brush SeverityBrush => Palette.Severity(_advice.Severity);
-    public bool HasAction => _advice.Kind != AdviceKind.Information;
+    public bool HasAction => _advice.Kind != AdviceKind.None;
 
     public bool IsBusy
     {
@@ -50,14 +50,14 @@ public sealed class AdviceItem : Observable
     public string ActionText => _advice.Kind switch
     {
         AdviceKind.Restart => "Restart",
-        AdviceKind.Move => "Storage",
+        AdviceKind.OpenStorage => "Storage",
         _ => "Quit",
     };
 
     public Brush ActionBrush => _advice.Kind switch
     {
         AdviceKind.Restart => Palette.Warning,
-        AdviceKind.Move => Palette.AppMemory,
+        AdviceKind.OpenStorage => Palette.AppMemory,
         _ => Palette.Critical,
     };
 

@@ -15,12 +15,10 @@ public static class StorageGlyphs
     /// </summary>
     public static string For(StorageGroup group) => group switch
     {
-        StorageGroup.Developer => "\uE8F1",
+        StorageGroup.Builds    => "\uE8F1",
         StorageGroup.Apps      => "\uE90F",
-        StorageGroup.Downloads => "\uE7B8",
-        StorageGroup.Media     => "\uE8EA",
-        StorageGroup.Browsers  => "\uE99A",
-        StorageGroup.License   => "\uE71D",
+        StorageGroup.Files     => "\uE7B8",
+        StorageGroup.Caches    => "\uE99A",
         _                      => "\uE8B7",
     };
 }

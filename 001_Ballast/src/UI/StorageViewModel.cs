@@ -458,7 +458,7 @@ public sealed class StorageViewModel : Observable
 		// This counts the selectable items in recently active projects, which the smart pick
 		// leaves out.
 		var recent = items.Count(i => i.IsSelectable && i.ProjectActive == true);
-		var regenCount = chosen.Count(i => i.Risk == Risk.Regenerated);
+		var regenCount = chosen.Count(i => i.Risk == Risk.Review);
 		var msg = chosen.Count == 0
 			? "Nothing's safe to auto pick rn. Tick what you want by hand."
 			: (regenCount > 0
@@ -557,7 +557,7 @@ public sealed class StorageViewModel : Observable
 		var max = _items.Count == 0 ? 0UL : _items.Max(i => i.SizeBytes);
 		// Always sorted by size first. Grouped mode then splits that order into sections, so rows
 		// within each section still run biggest first.
-		var sorted = StorageOrdering.Sorted(_items, StorageSort.BySize);
+		var sorted = StorageOrdering.Sorted(_items, StorageSort.Size);
 
 		IEnumerable<CleanupItem> ordered = SortBySize
 			? sorted
