@@ -27,8 +27,8 @@ public sealed class ProjectActivity(string home, double activeDays, DateTime now
     }
 
     /// <summary>
-    /// Whether anything directly in the project root changed within the active days. A build
-    /// cache deeper down does not count as work on the project.
+    /// Whether anything directly in the project root changed within the active days: its files,
+    /// or a folder there that gained or lost an entry.
     /// </summary>
     public bool IsActive(string root)
     {

@@ -27,7 +27,8 @@ public sealed class StorageManagerViewModel : Observable
         SortOptions = [.. Enum.GetValues<StorageSort>().Select(s => new SortOption(s, s.Label()))];
         _sort = SortOptions[0];
 
-        ToggleFocused = new Command(() => { if (_inspector is { } i) Pick(i.Item); }, _ => _inspector?.CanPick == true);
+        // The pick comes back through Changed, where Rebuild opens a fresh inspector on the item.
+        ToggleFocused = new Command(() => { if (_inspector is { } i) Storage.Toggle(i.Item); }, _ => _inspector?.CanPick == true);
         RevealFocused = new Command(() => { if (_inspector is { } i) Reveal(i.Item.Path); }, _ => _inspector?.CanReveal == true);
         OpenImage = new Command(p => { if (p is ThumbnailRow t) SystemShell.Launch(t.Path); });
         SmartPick = new Command(() => Storage.SmartPickIn(Scope()), _ => !Storage.IsBusy);
@@ -80,7 +81,12 @@ public sealed class StorageManagerViewModel : Observable
         }
     }
 
-    public StorageInspector? Inspector { get => _inspector; private set => Set(ref _inspector, value); }
+    public StorageInspector? Inspector
+    {
+        get => _inspector;
+        private set { if (Set(ref _inspector, value)) Raise(nameof(HasInspector)); }
+    }
+
     public bool HasInspector => _inspector is not null;
     public string BreakdownText => StorageOrdering.Breakdown(Storage.PickedItems);
     public bool IsEmpty => Entries.Count == 0;
@@ -91,12 +97,6 @@ public sealed class StorageManagerViewModel : Observable
     public void Detach() => Storage.Changed -= Rebuild;
 
     public void Toggle(StorageManagerRow row) => Storage.Toggle(row.Item);
-
-    private void Pick(CleanupItem item)
-    {
-        Storage.Toggle(item);
-        Inspect(item);
-    }
 
     /// <summary>What the group, the filter and the sort leave showing.</summary>
     private IReadOnlyList<CleanupItem> Scope() => StorageOrdering.Sorted(
@@ -145,7 +145,6 @@ public sealed class StorageManagerViewModel : Observable
 
         Raise(nameof(BreakdownText));
         Raise(nameof(IsEmpty));
-        Raise(nameof(HasInspector));
     }
 
     private static string KeyOf(object line) => line switch
@@ -164,7 +163,6 @@ public sealed class StorageManagerViewModel : Observable
         _peek?.Cancel();
         var inspector = new StorageInspector(this, item, Storage.IsPicked(item));
         Inspector = inspector;
-        Raise(nameof(HasInspector));
         if (item.IsRecycleBin || item.IsFile) return;
 
         var cancel = _peek = new CancellationTokenSource();
