@@ -31,7 +31,10 @@ internal static class StartupItem
     }
 }
 
-/// <summary>Copies this program to the user's own programs folder and starts it at sign-in there.</summary>
+/// <summary>
+/// Copies this program, one file, to the user's own programs folder and starts it at sign-in there
+/// unless the user has chosen otherwise.
+/// </summary>
 internal static class Installer
 {
     public static string ExePath { get; } = Path.Combine(Probes.Folders.LocalAppData, "Programs", "Ballast", "Ballast.exe");
@@ -50,7 +53,8 @@ internal static class Installer
         File.Copy(source, staged, overwrite: true);
         if (File.Exists(ExePath)) SelfReplace.Swap(ExePath, staged);
         else File.Move(staged, ExePath);
-        StartupItem.SetEnabled(true);
+        // An update keeps the user's own choice; only an undecided one gets the default.
+        if (!Settings.Load(UI.SettingsViewModel.SettingsPath).StartAtLoginDecided) StartupItem.SetEnabled(true);
     }
 }
 

@@ -15,7 +15,10 @@ internal sealed class StorageSystem : IStorageProbe, ICleanupFileOps
 
     public void DeleteFile(string path) => File.Delete(path);
 
-    /// <summary>Sends a file or folder to the Recycle Bin without asking, and throws when the shell refuses.</summary>
+    /// <summary>
+    /// Sends a file or folder to the Recycle Bin without asking, and throws when the shell refuses.
+    /// Only what the bin can't take (too big, or a drive without one) makes the shell ask first.
+    /// </summary>
     public void Recycle(string path)
     {
         if (!File.Exists(path) && !Directory.Exists(path))
@@ -25,7 +28,8 @@ internal sealed class StorageSystem : IStorageProbe, ICleanupFileOps
             Func = Native.FO_DELETE,
             // The shell reads a list of names ended by an empty one.
             From = Path.GetFullPath(path) + "\0\0",
-            Flags = Native.FOF_ALLOWUNDO | Native.FOF_NOCONFIRMATION | Native.FOF_SILENT | Native.FOF_NOERRORUI,
+            Flags = Native.FOF_ALLOWUNDO | Native.FOF_NOCONFIRMATION | Native.FOF_SILENT | Native.FOF_NOERRORUI
+                | Native.FOF_WANTNUKEWARNING,
         };
         int result = Native.SHFileOperation(ref operation);
         if (result != 0 || operation.AnyOperationsAborted != 0)
