@@ -33,7 +33,6 @@ public sealed class UpdateViewModel : Observable
     public Command Install { get; }
     public Command Dismiss { get; }
 
-    public string CurrentText => "You have " + UpdateFeed.Label(Updater.Current) + ".";
     public bool HasRelease => _release is not null;
     public string ReleaseText => _release is { } r ? $"Version {r.Label} is out." : "";
     public string Notes => _release?.Notes ?? "";
