@@ -45,7 +45,8 @@ public sealed class BatteryViewModel : Observable
     public IReadOnlyList<BusyApp> Busy => _busy;
     public bool HasBusy => _busy.Count > 0;
 
-    public IReadOnlyList<BatteryHistory.Point> Points => _history.Points;
+    /// <summary>A fresh array each read, so a raised change hands the chart new points to draw.</summary>
+    public IReadOnlyList<BatteryHistory.Point> Points => _history.Points.ToArray();
     /// <summary>
     /// Needs at least three recorded points before a chart is drawn.
     /// </summary>

@@ -20,6 +20,8 @@ public partial class PanelWindow : Window
         DataContext = monitor;
         SourceInitialized += (_, _) => WindowStyling.ApplyFrame(this);
         PreviewKeyDown += OnKey;
+        // Escape comes last, after the focused control (a filter box, a drop-down) has had its turn.
+        KeyDown += OnEscape;
     }
 
     /// <summary>Shows the window on that pane, beside the tray.</summary>
@@ -60,16 +62,18 @@ public partial class PanelWindow : Window
 
     private void OnKey(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F && Keyboard.Modifiers == ModifierKeys.Control)
-        {
-            Open(Pane.Memory);
-            Memory.FocusFilter();
-            e.Handled = true;
-        }
-        else if (e.Key == Key.Escape)
-        {
-            HideNow();
-            e.Handled = true;
-        }
+        if (e.Key != Key.F || Keyboard.Modifiers != ModifierKeys.Control) return;
+        Open(Pane.Memory);
+        // From another pane the memory view joins the visual tree only once the layout catches up.
+        Tabs.UpdateLayout();
+        Memory.FocusFilter();
+        e.Handled = true;
+    }
+
+    private void OnEscape(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Escape) return;
+        HideNow();
+        e.Handled = true;
     }
 }
