@@ -36,7 +36,7 @@ public sealed class AppRowViewModel : Observable
         });
     }
 
-    public InstalledApp App { get; }
+    public InstalledApp App { get; private set; }
 
     public string Name => App.Name;
 
@@ -104,6 +104,13 @@ public sealed class AppRowViewModel : Observable
     public Command CancelUninstall { get; }
     public Command ConfirmUninstall { get; }
     public Command Reveal { get; }
+
+    /// <summary>A rescan's fresh data for the same app; every shown value is read again.</summary>
+    public void Update(InstalledApp app)
+    {
+        App = app;
+        Raise("");
+    }
 
     /// <summary>
     /// Strips the icon index from a DisplayIcon value and keeps the path only
@@ -252,9 +259,9 @@ public sealed class AppsViewModel : Observable
         var fresh = AppList.Visible(_apps, _query, sort);
 
         // Updates Rows in place by Id, adding and removing rows and reordering them, rather than
-        // clearing the collection, so the existing row view models are kept.
+        // clearing the collection, so the existing row view models are kept with the fresh data.
         CollectionSync.Sync(Rows, fresh, a => a.Id, r => r.App.Id,
-            a => new AppRowViewModel(this, a), (_, _) => { });
+            a => new AppRowViewModel(this, a), (r, a) => r.Update(a));
 
         Raise(nameof(TotalText));
         Raise(nameof(CountText));

@@ -30,7 +30,12 @@ public sealed class HeadsUpViewModel : Observable
     private IReadOnlyList<Suggestion> _suggestions = Array.Empty<Suggestion>();
 
     /// <summary>Drives <see cref="Glyph"/> and <see cref="Accent"/>; everything else is just text.</summary>
-    public bool IsAlert { get => _isAlert; set => Set(ref _isAlert, value); }
+    public bool IsAlert
+    {
+        get => _isAlert;
+        // Glyph, Accent and AccentFill follow it, so a change raises every property.
+        set { if (Set(ref _isAlert, value)) Raise(); }
+    }
     public string Headline { get => _headline; set => Set(ref _headline, value); }
     public string Detail { get => _detail; set => Set(ref _detail, value); }
 

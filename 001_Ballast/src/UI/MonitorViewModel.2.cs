@@ -100,6 +100,8 @@ public sealed partial class MonitorViewModel
             {
                 RecordQuit(holding);
                 ShowToast(name + " quit, but Windows wouldn't open it again. Start it yourself when you need it.", ToastTone.Bad);
+                // The app is gone all the same, so the list is sampled again before returning.
+                await SampleAsync();
                 return;
             }
 

@@ -12,9 +12,9 @@ public sealed partial class MonitorViewModel
         // What the apps as a whole were doing for their slice of the processor: usage is cumulative across
         // cores, so it is capped at 100 rather than passed through raw.
         var appCpu = Math.Min(groups.Sum(g => g.CpuPercent), 100);
-        // This reads the possibly forced level, so a forced pressure is written into the history
-        // and the journal as if it were real.
-        var pressure = Pressure;
+        // The sample's own level, never a forced one, so the history and the journal keep only
+        // what really happened.
+        var pressure = memory.Pressure;
         _history.Record(new HistoryPoint(now, Math.Min(memory.UsedFraction, 1), pressure, memory.CommitFraction, appCpu));
         // The groups are assumed to be sorted biggest first, so Take(3) gives the three largest
         // non-essential apps.
