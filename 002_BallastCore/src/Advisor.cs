@@ -253,7 +253,7 @@ public static class Advisor
     /// Joins clauses as "a, b and c"; a single clause is returned as is, and an empty list gives an
     /// empty string.
     /// </summary>
-    private static string Sentence(IReadOnlyList<string> clauses) =>
+    internal static string Sentence(IReadOnlyList<string> clauses) =>
         clauses.Count > 1
             ? string.Join(", ", clauses.Take(clauses.Count - 1)) + " and " + clauses[^1]
             : clauses.FirstOrDefault() ?? "";

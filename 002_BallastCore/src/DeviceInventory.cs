@@ -83,12 +83,7 @@ public static class DeviceInventory
     }
 
     /// <summary>"a", "a and b", "a, b and c".</summary>
-    public static string Names(IReadOnlyList<string> names) => names.Count switch
-    {
-        0 => "",
-        1 => names[0],
-        _ => string.Join(", ", names.Take(names.Count - 1)) + " and " + names[^1],
-    };
+    public static string Names(IReadOnlyList<string> names) => Advisor.Sentence(names);
 
     /// <summary>The value of <c>key=</c> in a settings file, or null when the file or the key is missing.</summary>
     private static string? Value(string file, string key)

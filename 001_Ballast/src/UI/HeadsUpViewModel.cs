@@ -97,9 +97,5 @@ public sealed class HeadsUpViewModel : Observable
                     a.Act!);
             })
             .ToList();
-
-        // Raises everything once more so Glyph and Accent follow IsAlert as well as the values set
-        // above.
-        Raise();
     }
 }
