@@ -160,15 +160,15 @@ internal sealed class ProcessSampler
         return result;
     }
 
-    private unsafe string? PathFor((int, long) key)
+    private unsafe string? PathFor((int Pid, long Created) key)
     {
         if (_paths.TryGetValue(key, out var cached)) return cached;
         string? path = null;
 
         // System (pid 4) and the Idle/phantom entries never have a queryable image path.
-        if (key.Item1 > 4)
+        if (key.Pid > 4)
         {
-            nint process = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, key.Item1);
+            nint process = Native.OpenProcess(Native.PROCESS_QUERY_LIMITED_INFORMATION, false, key.Pid);
             if (process != 0)
             {
                 try

@@ -115,8 +115,8 @@ public sealed class HistoryChart : FrameworkElement
         }
 
         var last = Position(points[^1]);
-        var last_color = points[^1].Pressure == Pressure.Normal
+        var lastColor = points[^1].Pressure == Pressure.Normal
             ? Palette.AppMemory : Palette.Pressure(points[^1].Pressure);
-        dc.DrawEllipse(last_color, null, last, 3, 3);
+        dc.DrawEllipse(lastColor, null, last, 3, 3);
     }
 }

@@ -44,20 +44,20 @@ public sealed class SettingsViewModel : Observable
     {
         // Rebuilt from scratch each time, so an app unignored elsewhere doesn't linger here.
         Ignored.Clear();
-        foreach (var name in S.IgnoredApps)
+        foreach (var name in Settings.IgnoredApps)
             Ignored.Add(new IgnoredItem(name, new Command(() => _monitor.SetIgnored(name, false))));
         Raise(nameof(HasIgnored));
     }
 
     public string TrayStyleName
     {
-        get => S.TrayStyle.ToString();
+        get => Settings.TrayStyle.ToString();
         set
         {
             // An unknown name or the current style is ignored, so a rebind doesn't trigger a save
             // and a tray redraw.
-            if (!Enum.TryParse<TrayStyle>(value, out var parsed) || parsed == S.TrayStyle) return;
-            S.TrayStyle = parsed;
+            if (!Enum.TryParse<TrayStyle>(value, out var parsed) || parsed == Settings.TrayStyle) return;
+            Settings.TrayStyle = parsed;
             Save();
             _monitor.RedrawTray();
             Raise(nameof(TrayStyleName));
@@ -85,7 +85,7 @@ public sealed class SettingsViewModel : Observable
 
     public static string SettingsPath => Path.Combine(Probes.DataFolder, "settings.json");
 
-    private Settings S => _monitor.Settings;
+    private Settings Settings => _monitor.Settings;
 
     public Command OpenData { get; }
     public UpdateViewModel Updates => _monitor.Updates;
@@ -113,7 +113,7 @@ public sealed class SettingsViewModel : Observable
                 // change is never recorded.
                 StartupItem.SetEnabled(value);
                 // Turning it off is as much a decision as turning it on.
-                S.StartAtLoginDecided = true;
+                Settings.StartAtLoginDecided = true;
                 Save();
                 LoginNote = null;
             }
@@ -129,47 +129,47 @@ public sealed class SettingsViewModel : Observable
 
     public bool HeadsUpEnabled
     {
-        get => S.HeadsUpEnabled;
-        set { S.HeadsUpEnabled = value; Save(); Raise(nameof(HeadsUpEnabled)); }
+        get => Settings.HeadsUpEnabled;
+        set { Settings.HeadsUpEnabled = value; Save(); Raise(nameof(HeadsUpEnabled)); }
     }
 
     public double RefreshSeconds
     {
-        get => S.RefreshSeconds;
+        get => Settings.RefreshSeconds;
         // The monitor rereads the interval after saving, so the new value takes effect without a
         // restart.
-        set { S.RefreshSeconds = value; Save(); _monitor.ApplyRefreshInterval(); Raise(nameof(RefreshSeconds)); }
+        set { Settings.RefreshSeconds = value; Save(); _monitor.ApplyRefreshInterval(); Raise(nameof(RefreshSeconds)); }
     }
 
     public double PerAppThresholdGB
     {
-        get => S.PerAppThresholdGB;
-        set { S.PerAppThresholdGB = value; Save(); Raise(nameof(PerAppThresholdGB)); }
+        get => Settings.PerAppThresholdGB;
+        set { Settings.PerAppThresholdGB = value; Save(); Raise(nameof(PerAppThresholdGB)); }
     }
 
     public double LowDiskGB
     {
-        get => S.LowDiskGB;
-        set { S.LowDiskGB = value; Save(); Raise(nameof(LowDiskGB)); }
+        get => Settings.LowDiskGB;
+        set { Settings.LowDiskGB = value; Save(); Raise(nameof(LowDiskGB)); }
     }
 
     public double IdleMinutes
     {
-        get => S.IdleMinutes;
-        set { S.IdleMinutes = value; Save(); Raise(nameof(IdleMinutes)); }
+        get => Settings.IdleMinutes;
+        set { Settings.IdleMinutes = value; Save(); Raise(nameof(IdleMinutes)); }
     }
 
     public double ActiveProjectDays
     {
-        get => S.ActiveProjectDays;
-        set { S.ActiveProjectDays = value; Save(); Raise(nameof(ActiveProjectDays)); }
+        get => Settings.ActiveProjectDays;
+        set { Settings.ActiveProjectDays = value; Save(); Raise(nameof(ActiveProjectDays)); }
     }
 
     public bool AutoScanEnabled
     {
-        get => S.AutoScanEnabled;
-        set { S.AutoScanEnabled = value; Save(); Raise(nameof(AutoScanEnabled)); }
+        get => Settings.AutoScanEnabled;
+        set { Settings.AutoScanEnabled = value; Save(); Raise(nameof(AutoScanEnabled)); }
     }
 
-    public void Save() => S.Save(SettingsPath);
+    public void Save() => Settings.Save(SettingsPath);
 }

@@ -74,10 +74,10 @@ public sealed class StorageRow : Observable
         {
             // A named holder outranks the stored reason, so a busy row says who holds it rather
             // than why it was listed.
-            string a = Item.HeldBy is { } exe ? $"In use by {exe}." : Item.Reason;
+            string reason = Item.HeldBy is { } exe ? $"In use by {exe}." : Item.Reason;
             // Locked rows lead with their category, so the reason reads as a description and not
             // as a target.
-            return IsLocked ? $"{Item.Category} · {a}" : a;
+            return IsLocked ? $"{Item.Category} · {reason}" : reason;
         }
     }
     public System.Windows.Media.Brush? ReasonBrush => Item.IsProtected ? Palette.Warning : null;

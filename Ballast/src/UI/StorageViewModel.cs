@@ -561,7 +561,7 @@ public sealed class StorageViewModel : Observable
 
 		IEnumerable<CleanupItem> ordered = SortBySize
 			? sorted
-			: StorageOrdering.Sections(sorted).SelectMany(s => s.Item2);
+			: StorageOrdering.Sections(sorted).SelectMany(s => s.Items);
 
 		Rows.Clear();
 		foreach (var item in ordered)
