@@ -19,7 +19,7 @@ internal static class Diagnostics
     /// Returns the process exit code: 0 when every check passed, 1 when a check failed or a mode
     /// threw, 2 for an unknown mode.
     /// </summary>
-    public static async Task<int> RunAsync(string mode, System.Windows.Application app)
+    public static async Task<int> RunAsync(string mode, Application app)
     {
         // Attaches to the parent process's console (-1) so output reaches the shell that launched
         // the app; a windowed app has no console of its own.
@@ -215,7 +215,7 @@ internal static class Diagnostics
         return started;
     }
 
-    private static async Task<int> Ui(StringBuilder o, System.Windows.Application app)
+    private static async Task<int> Ui(StringBuilder o, Application app)
     {
         var failures = 0;
         var shots = Environment.GetEnvironmentVariable("BALLAST_DIAGNOSTIC_SHOTS");

@@ -65,15 +65,15 @@ internal static class Probes
     }
 
     /// <summary>Total and free space on the drive that holds the user profile.</summary>
-    public static Ballast.Core.DiskSample? Disk()
+    public static DiskSample? Disk()
     {
         try
         {
             // If the profile path has no root, the code falls back to the C: drive.
-            var drive = new DriveInfo(Path.GetPathRoot(Probes.Home) ?? "C:\\");
-            return new Ballast.Core.DiskSample((ulong)drive.TotalSize, (ulong)drive.AvailableFreeSpace);
+            var drive = new DriveInfo(Path.GetPathRoot(Home) ?? "C:\\");
+            return new DiskSample((ulong)drive.TotalSize, (ulong)drive.AvailableFreeSpace);
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException or System.ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             return null;
         }
@@ -83,7 +83,7 @@ internal static class Probes
     /// Which processes own a real application window, whether all of those windows are
     /// minimized, and which process owns the foreground window.
     /// </summary>
-    public static Dictionary<int, WindowPresence> Windows(out System.Nullable<int> foregroundPid)
+    public static Dictionary<int, WindowPresence> Windows(out int? foregroundPid)
     {
         var map = new Dictionary<int, WindowPresence>();
 

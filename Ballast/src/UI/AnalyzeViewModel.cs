@@ -55,7 +55,7 @@ public sealed class NodeRowViewModel : Observable
     public bool CanTrash { get; }
     public bool CanReveal => !IsOther;
     public string Glyph { get; }
-    public System.Windows.Media.Brush GlyphBrush { get; }
+    public Brush GlyphBrush { get; }
     public IReadOnlyList<MeterSegment> Share { get; }
 
     public string ConfirmText =>
@@ -249,11 +249,11 @@ public sealed class AnalyzeViewModel : Observable
         LargeRows.Clear();
         foreach (var file in _large)
         {
-            var folder = System.IO.Path.GetDirectoryName(file.Path) ?? "";
+            var folder = Path.GetDirectoryName(file.Path) ?? "";
             LargeRows.Add(new NodeRowViewModel(
                 this,
                 file.Path,
-                System.IO.Path.GetFileName(file.Path),
+                Path.GetFileName(file.Path),
                 file.Bytes,
                 _root.Size,
                 isDir: false,

@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace Ballast.UI;
 
 public sealed record StatTileItem(string Label, string Value, string Note, Brush Brush);
-public sealed record BusyApp(string Name, string CpuText, System.Windows.Media.ImageSource? Icon);
+public sealed record BusyApp(string Name, string CpuText, ImageSource? Icon);
 
 /// <summary>What the Battery pane shows: the pack, what it costs to run, and what to look at first.</summary>
 public sealed class BatteryViewModel : Observable
@@ -15,9 +15,9 @@ public sealed class BatteryViewModel : Observable
     private readonly BatteryHistory _history = new();
 
     private BatteryReading? _reading;
-    private IReadOnlyList<MeterSegment> _segments = System.Array.Empty<MeterSegment>();
-    private IReadOnlyList<StatTileItem> _tiles = System.Array.Empty<StatTileItem>();
-    private IReadOnlyList<BusyApp> _busy = System.Array.Empty<BusyApp>();
+    private IReadOnlyList<MeterSegment> _segments = Array.Empty<MeterSegment>();
+    private IReadOnlyList<StatTileItem> _tiles = Array.Empty<StatTileItem>();
+    private IReadOnlyList<BusyApp> _busy = Array.Empty<BusyApp>();
 
     public bool Available => _reading is not null;
 
@@ -73,9 +73,9 @@ public sealed class BatteryViewModel : Observable
         // the history so it records only real readings.
         if (reading is null)
         {
-            _segments = System.Array.Empty<MeterSegment>();
-            _tiles = System.Array.Empty<StatTileItem>();
-            _busy = System.Array.Empty<BusyApp>();
+            _segments = Array.Empty<MeterSegment>();
+            _tiles = Array.Empty<StatTileItem>();
+            _busy = Array.Empty<BusyApp>();
             Raise();
             return;
         }

@@ -61,7 +61,7 @@ public sealed class HeadsUpViewModel : Observable
     public Brush Accent => IsAlert ? Palette.Pressure(Pressure) : Palette.Positive;
 
     /// <summary>The same hue, thinned out — the glyph disc needs to read but not shout.</summary>
-    public Brush AccentFill => Palette.Tint((System.Windows.Media.SolidColorBrush)Accent, 46);
+    public Brush AccentFill => Palette.Tint((SolidColorBrush)Accent, 46);
 
     /// <summary>
     /// Takes the headline and detail from the monitor's pressure advice, falling

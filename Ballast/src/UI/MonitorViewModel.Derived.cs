@@ -45,7 +45,8 @@ public sealed partial class MonitorViewModel
         {
             new("CPU", Fmt.Percent(cpu / 100), cpu >= 90 ? Palette.Warning : Palette.Neutral),
             new("Commit", Fmt.Percent(memory.CommitFraction),
-                memory.CommitFraction >= 0.95 ? Palette.Critical : memory.CommitFraction >= 0.85 ? Palette.Warning : Palette.Neutral),
+                memory.CommitFraction >= MemorySample.CriticalCommit ? Palette.Critical
+                    : memory.CommitFraction >= MemorySample.WarningCommit ? Palette.Warning : Palette.Neutral),
         };
         if (disk is not null)
         {

@@ -132,7 +132,7 @@ public sealed partial class MonitorViewModel : Observable
     // to occur without filling the machine's memory.
     public Pressure Pressure => _pressureOverride ?? _memory?.Pressure ?? Pressure.Normal;
     public string PressureLabel => PressureText.Label(Pressure);
-    public System.Windows.Media.Brush PressureBrush => Palette.Pressure(Pressure);
+    public Brush PressureBrush => Palette.Pressure(Pressure);
     public bool IsStrained => Pressure > Pressure.Normal;
     public bool HasMemory => _memory != null;
 
@@ -163,11 +163,11 @@ public sealed partial class MonitorViewModel : Observable
     /// Fewer than 7 days until full shows red, fewer than 21 shows amber. A forecast with no date,
     /// or no forecast at all, stays neutral.
     /// </summary>
-    public System.Windows.Media.Brush DiskForecastBrush => DiskForecast?.DaysUntilFull is { } d
+    public Brush DiskForecastBrush => DiskForecast?.DaysUntilFull is { } d
         ? (d < 7 ? Palette.Critical : d < 21 ? Palette.Warning : Palette.Neutral)
         : Palette.Neutral;
     public string? Toast { get => _toast; private set => Set(ref _toast, value); }
-    public System.Windows.Media.Brush ToastBrush => _toastTone switch
+    public Brush ToastBrush => _toastTone switch
     {
         ToastTone.Good => Palette.Positive,
         ToastTone.Bad => Palette.Critical,
@@ -177,7 +177,7 @@ public sealed partial class MonitorViewModel : Observable
     /// The cast holds because every brush ToastBrush can return is treated here as a
     /// SolidColorBrush. A palette entry of another brush type would throw.
     /// </summary>
-    public System.Windows.Media.Brush ToastFill => Palette.Tint((System.Windows.Media.SolidColorBrush)ToastBrush);
+    public Brush ToastFill => Palette.Tint((SolidColorBrush)ToastBrush);
 
     // The apps Make room would quit: app targets that hold no live state.
     public IReadOnlyList<Advice> RoomTargets =>

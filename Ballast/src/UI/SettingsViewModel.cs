@@ -71,7 +71,7 @@ public sealed class SettingsViewModel : Observable
         get
         {
             var w = _monitor.Wins;
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (w.Quits > 0) parts.Add($"{Fmt.Bytes(w.MemoryBytes)} of memory from {Fmt.Plural(w.Quits, "quit")}");
             if (w.Cleans > 0) parts.Add($"{Fmt.Bytes(w.DiskBytes)} of disk from {Fmt.Plural(w.Cleans, "cleanup")}");
             // Empty when neither count is above zero, so the view shows nothing rather than a lone

@@ -261,8 +261,8 @@ public sealed class StorageInspector : Observable
         {
             if (Item.ProjectRoot is not { } root) return null;
             // Inside the home folder, shown relative to it; elsewhere, the full path.
-            var display = Ballast.Core.WinPath.IsInside(root, Probes.Home)
-                ? string.Join("\\", Ballast.Core.WinPath.RelativeComponents(root, Probes.Home))
+            var display = WinPath.IsInside(root, Probes.Home)
+                ? string.Join("\\", WinPath.RelativeComponents(root, Probes.Home))
                 : root;
             // Truncated to whole days for the sentence.
             var days = (int)_owner.ActiveProjectDays;

@@ -1,4 +1,6 @@
 using System.Windows.Controls;
+using System.Windows.Media;
+using Ballast.Core;
 
 namespace Ballast.UI;
 
@@ -7,14 +9,14 @@ public partial class StorageView : UserControl
     public StorageView() => InitializeComponent();
 }
 
-/// <summary>One finding in Settings → Storage. Wraps a
-/// <see cref="Ballast.Core.CleanupItem"/> with the fields the cards bind to, so the card doesn't
-/// reach through to the model on every repaint and the tests can read a row without a window.</summary>
+/// <summary>One finding in the storage pane. Wraps a
+/// <see cref="CleanupItem"/> with the fields the cards bind to, so the card doesn't
+/// reach through to the model on every repaint.</summary>
 public sealed class StorageRow : Observable
 {
     private readonly StorageViewModel _owner;
     private bool _isPicked;
-    public StorageRow(StorageViewModel owner, Ballast.Core.CleanupItem item, bool picked, ulong largest)
+    public StorageRow(StorageViewModel owner, CleanupItem item, bool picked, ulong largest)
     {
         _owner = owner;
         Item = item;
@@ -41,19 +43,19 @@ public sealed class StorageRow : Observable
         ? $"{exe} is using this right now. Click to show it in Explorer."
         : "Ballast won't clear this one. Click to show it in Explorer.";
 
-    public Ballast.Core.CleanupItem Item { get; }
+    public CleanupItem Item { get; }
     public string Id => Item.Path;
     public string Title => Item.Title;
-    public string RiskLabel => Ballast.Core.RiskInfo.Label(Item.Risk);
-    public System.Windows.Media.Brush RiskBrush => Palette.Risk(Item.Risk);
+    public string RiskLabel => RiskInfo.Label(Item.Risk);
+    public Brush RiskBrush => Palette.Risk(Item.Risk);
     /// <summary>
     /// Same hue as the risk label, tinted so the fill stays lighter than the text drawn on it.
     /// </summary>
-    public System.Windows.Media.Brush RiskFill => Palette.Tint(Palette.Risk(Item.Risk), 38);
-    public string SizeText => Ballast.Core.Fmt.Bytes(Item.SizeBytes);
+    public Brush RiskFill => Palette.Tint(Palette.Risk(Item.Risk), 38);
+    public string SizeText => Fmt.Bytes(Item.SizeBytes);
 
     public double Fraction { get; }
-    public System.Collections.Generic.IReadOnlyList<MeterSegment> Bar =>
+    public IReadOnlyList<MeterSegment> Bar =>
         [new(RiskBrush, Fraction)];
 
     /// <summary>No box is worth carrying on a title Ballast won't clear: it read as clearable,
@@ -80,7 +82,7 @@ public sealed class StorageRow : Observable
             return IsLocked ? $"{Item.Category} · {reason}" : reason;
         }
     }
-    public System.Windows.Media.Brush? ReasonBrush => Item.IsProtected ? Palette.Warning : null;
+    public Brush? ReasonBrush => Item.IsProtected ? Palette.Warning : null;
 
     /// <summary>Something named this one held, so the box starts empty. Carried on the row rather
     /// than read back off <c>IsProtected</c> at the call site: a held row is a reported outcome
@@ -105,14 +107,14 @@ public sealed class StorageRow : Observable
             // A locked row shows no meta line, so its age or activity can't suggest it is one tick
             // away from clearing.
             if (IsLocked) return "";
-            var now = System.DateTime.UtcNow;
-            var parts = new System.Collections.Generic.List<string> { Item.Category };
+            var now = DateTime.UtcNow;
+            var parts = new List<string> { Item.Category };
             // Busy wins over active project, which wins over idle time; only one of the three is
             // ever shown.
             if (Item.IsBusy(now)) parts.Add("busy rn");
             else if (Item.ProjectActive == true) parts.Add("active project");
-            else if (Item.Idle(now) is { } gap && gap >= System.TimeSpan.FromDays(1))
-                parts.Add($"untouched for {Ballast.Core.Fmt.Duration(gap)}");
+            else if (Item.Idle(now) is { } gap && gap >= TimeSpan.FromDays(1))
+                parts.Add($"untouched for {Fmt.Duration(gap)}");
             return string.Join(" · ", parts);
         }
     }
