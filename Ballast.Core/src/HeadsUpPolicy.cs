@@ -17,7 +17,7 @@ public sealed class HeadsUpPolicy
     /// taking it back; two in a row is a situation.</summary>
     private int _strainedSamples;
     /// <summary>
-    /// Counts consecutive samples at or below Moderate; any strained sample resets it.
+    /// Counts consecutive samples at Normal; any strained sample resets it.
     /// </summary>
     private int _calmSamples;
 
@@ -121,7 +121,7 @@ public sealed class HeadsUpPolicy
 public static class PressureText
 {
     /// <summary>
-    /// Anything other than Warning or Critical, including Moderate, reads as the calm label.
+    /// Anything other than Warning or Critical reads as the calm label.
     /// </summary>
     public static string Label(this Pressure pressure) => pressure switch
     {

@@ -113,7 +113,7 @@ public sealed class Settings
         {
             // Path.GetDirectoryName returns null for a bare root, which the null-forgiving
             // operator does not guard.
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var temporary = path + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(this, Json));
             // The overwriting move replaces the file in one step, so readers see either the old or

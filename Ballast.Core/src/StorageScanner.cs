@@ -169,7 +169,7 @@ public sealed class StorageScanner(KnownFolders folders, IStorageProbe probe)
         // anywhere else asked for them on purpose.
         bool userFolder = WinPath.SameAs(root, folders.Home);
         // When node_modules is not among the names, those folders are skipped instead of walked.
-        bool holdsModules = !patterns.Contains("node_modules");
+        bool skipModules = !patterns.Contains("node_modules");
         var queue = new Queue<(string Path, int Depth)>();
         queue.Enqueue((root, 0));
 
@@ -206,7 +206,7 @@ public sealed class StorageScanner(KnownFolders folders, IStorageProbe probe)
                 {
                     continue;
                 }
-                if (holdsModules && name.Equals("node_modules", StringComparison.OrdinalIgnoreCase))
+                if (skipModules && name.Equals("node_modules", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

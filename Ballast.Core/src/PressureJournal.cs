@@ -18,7 +18,7 @@ public sealed record PressureSummary(
 
 /// <summary>
 ///     A persisted collection of <see cref="PressureEpisode" />s, with merge-on-observe,
-///     pruning, and summary queries — separated from <see cref="PressureListener" />'s OS
+///     pruning, and summary queries — separated from the OS
 ///     signals so it's testable headlessly.
 /// </summary>
 public sealed class PressureJournal
