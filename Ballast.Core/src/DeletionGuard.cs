@@ -83,8 +83,8 @@ public sealed class DeletionGuard
                     _rules.Add(new Rule(@base, Kind.Nested, target.NestedDepth, target.NestedLeaf));
                     break;
                 case ShapeKind.Search:
-                    foreach (var disposable in target.SearchNames)
-                        _rules.Add(new Rule(@base, Kind.Suffix, Suffix: "\\" + WinPath.Normalize(disposable).Trim('\\')));
+                    foreach (var name in target.SearchNames)
+                        _rules.Add(new Rule(@base, Kind.Suffix, Suffix: "\\" + WinPath.Normalize(name).Trim('\\')));
                     break;
                 case ShapeKind.Inventory:
                 {
