@@ -3,8 +3,8 @@ namespace Ballast.Core;
 /// <summary>What to shed, with the name a person recognises — not the binary's.</summary>
 /// <remarks>When <see cref="QuitName"/> is set it also identifies the thing to *restart*: quitting
 /// Teams out from under work in progress is how messages get lost, and "put it back afterwards" is
-/// part of the advice. System-wide targets (a driver service, the GPU driver) come out of
-/// <see cref="ProcessIdentity.GroupKey"/> and deliberately never get a <see cref="RestartPath"/> —
+/// part of the advice. System-wide items are marked <see cref="IsSystemWide"/> and deliberately
+/// never get a <see cref="RestartPath"/> —
 /// Ballast stopping a kernel service can crash the machine back toward Ballast.</remarks>
 public sealed record Advice
 {

@@ -108,8 +108,7 @@ public sealed record CleanupItem
 
     /// <summary>
     /// Whether this row may be picked *as a candidate* - in the picker - for any policy. What finally deletes it is
-    /// still the user's call: a picker produces a list, and the caller has to decide to delete it. That is the whole
-    /// reason <c>Ballast clean</c> stays a dry run by default.
+    /// still the user's call: a picker produces a list, and the caller has to decide to delete it.
     /// </summary>
     [JsonIgnore] public bool IsSelectable => RiskInfo.IsSelectable(Risk) && !IsProtected && SizeBytes != 0;
 
@@ -122,9 +121,9 @@ public sealed record CleanupItem
     /// <summary>Whether removing this row cannot be undone from the Recycle Bin.</summary>
     [JsonIgnore] public bool IsPermanent => !UsesRecycleBin;
 
-    /// <summary>The end-state <c>Ballast clean</c> announces before it removes a row, which the desktop
-    /// shows in its confirm dialog too. Derived from the two flags above rather than stored, because a
-    /// stored copy would drift the moment one of them changed.</summary>
+    /// <summary>The end-state of removing a row, as the storage manager's inspector states it. Derived
+    /// from the two flags above rather than stored, because a stored copy would drift the moment one
+    /// of them changed.</summary>
     [JsonIgnore] public string Outcome =>
         IsRecycleBin ? "Emptied for good" :
         UsesRecycleBin ? "Moved to the Recycle Bin" :
@@ -169,10 +168,10 @@ public sealed record CleanupItem
         IsSelectable && RiskInfo.DefaultsOn(Risk) && !IsBusy(now) && ProjectActive != true;
 
     /// <summary>
-    /// <see cref="IsDefaultPick"/>'s broader twin - what <c>ClassifyAll</c> decides for you when you
-    /// script a clean instead of choosing it.
+    /// <see cref="IsDefaultPick"/>'s broader twin - what Smart pick decides for you instead of you
+    /// choosing it.
     /// 
-    /// A scripted clean wants a way to say "remove whatever has genuinely gone cold, but nothing still
+    /// A smart pick wants a way to say "remove whatever has genuinely gone cold, but nothing still
     /// in use" - and that is what this picks: safe rows whose project is not known to be active, and
     /// review rows only once they are dormant.
     /// </summary>

@@ -5,8 +5,8 @@ using System.Linq;
 namespace Ballast.Core;
 
 /// <summary>
-///     Ready-to-read summary of how much pressure a window was under — what the menu prints and
-///     what `ballast pressure` reports.
+///     Ready-to-read summary of how much pressure a window was under — what the memory pane's
+///     pressure record prints.
 /// </summary>
 public sealed record PressureSummary(
     int Count,
@@ -113,8 +113,8 @@ public sealed class PressureJournal
     }
 
     /// <summary>
-    ///     How the machine did over a window, for the menu's Today section and
-    ///     `ballast pressure`. Null when it has been comfortable. The usual suspect has to appear in
+    ///     How the machine did over a window, for the memory pane's pressure record.
+    ///     Null when it has been comfortable. The usual suspect has to appear in
     ///     more than one episode, unless there was only one.
     /// </summary>
     public PressureSummary? Summary(DateTime since, DateTime now)

@@ -34,8 +34,7 @@ public sealed class StorageRow : Observable
     /// has somewhere to go. Not offered for Recycle Bin, which is one place on every drive.</summary>
     public Command Reveal { get; }
 
-    /// <summary>Not something Ballast will touch: the box is gone and the title is ordinary.
-    /// One dead box beside a title that reads like a button was the report.</summary>
+    /// <summary>Not something Ballast will touch: the box is gone and the title is ordinary.</summary>
     public bool IsLocked => !Item.IsSelectable;
 
     /// <summary>Why the locked title is not a button, spelled out for the pointer.</summary>
@@ -59,9 +58,8 @@ public sealed class StorageRow : Observable
         [new(RiskBrush, Fraction)];
 
     /// <summary>No box is worth carrying on a title Ballast won't clear: it read as clearable,
-    /// ticked, and counted toward the reclaimable total, then refused — the "but you said you would"
-    /// report. <see cref="StorageViewModel"/> is the one veto on a selection; disabled and unticked
-    /// keeps these rows out of the totals too, exactly as Appearance's Windows rows do.</summary>
+    /// ticked, and counted toward the reclaimable total, then refused. <see cref="StorageViewModel"/> is
+    /// the one veto on a selection; disabled and unticked keeps these rows out of the totals too.</summary>
     public bool IsSelectable => Item.IsSelectable;
 
     /// <summary>Why this is here, in one line. Plain so long as what matters is checkable: what it
