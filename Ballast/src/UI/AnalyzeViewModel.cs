@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Ballast.Core;
+using Ballast.Platform;
 
 namespace Ballast.UI;
 
@@ -85,7 +87,7 @@ public sealed class NodeRowViewModel : Observable
 public sealed class AnalyzeViewModel : Observable
 {
     private readonly MonitorViewModel _monitor;
-    private readonly System.Windows.Threading.DispatcherTimer _poll;
+    private readonly DispatcherTimer _poll;
     private ScanCounters? _counters;
     private DiskAnalyzer.Result? _result;
     private DiskNode _root = new("Home", 0, true);
@@ -104,7 +106,7 @@ public sealed class AnalyzeViewModel : Observable
     {
         _monitor = monitor;
         Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        _poll = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        _poll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         _poll.Tick += (_, _) => UpdateProgress();
         Scan = new Command(StartScan, _ => !_scanning);
         Stop = new Command(() => _counters?.Cancel());
@@ -301,7 +303,7 @@ public sealed class AnalyzeViewModel : Observable
 
         try
         {
-            await Task.Run(() => new Ballast.Platform.StorageSystem().Recycle(row.Path));
+            await Task.Run(() => new StorageSystem().Recycle(row.Path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

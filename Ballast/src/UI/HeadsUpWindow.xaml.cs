@@ -1,6 +1,7 @@
 using Ballast.Core;
 using System;
 using System.Windows;
+using System.Windows.Media.Animation;
 using System.Windows.Threading;
 
 namespace Ballast.UI;
@@ -112,9 +113,9 @@ public partial class HeadsUpWindow : Window
 
         if (SystemParameters.ClientAreaAnimation)
         {
-            BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(
+            BeginAnimation(OpacityProperty, new DoubleAnimation(
                 1, TimeSpan.FromMilliseconds(180))
-            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+            { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
         }
     }
 
