@@ -18,32 +18,10 @@ public static class DirectoryMeasure
     };
 
     /// <summary>The bytes of every file below <paramref name="path"/>.</summary>
-    public static ulong Size(string path, CancellationToken ct)
-    {
-        ulong total = 0;
-        foreach (FileSystemInfo entry in Walk(path, ct))
-        {
-            if (entry is FileInfo file)
-            {
-                total += (ulong)Math.Max(file.Length, 0);
-            }
-        }
-        return total;
-    }
+    public static ulong Size(string path, CancellationToken ct) => Tally(path, ct).Bytes;
 
     /// <summary>The newest change to anything below <paramref name="path"/>; null when it holds nothing readable.</summary>
-    public static DateTime? LastTouched(string path)
-    {
-        DateTime? newest = null;
-        foreach (FileSystemInfo entry in Walk(path, CancellationToken.None))
-        {
-            if (newest is null || entry.LastWriteTimeUtc > newest)
-            {
-                newest = entry.LastWriteTimeUtc;
-            }
-        }
-        return newest;
-    }
+    public static DateTime? LastTouched(string path) => Tally(path, CancellationToken.None).Newest;
 
     /// <summary>
     /// The entries of <paramref name="directory"/> that nothing touched for <paramref name="age"/>.
@@ -70,18 +48,34 @@ public static class DirectoryMeasure
                 continue;
             }
             bool isDirectory = entry is DirectoryInfo;
-            DateTime touched = entry.LastWriteTimeUtc;
-            if (isDirectory && LastTouched(entry.FullName) is { } inside && inside > touched)
-            {
-                touched = inside;
-            }
+            // A folder is walked once, for its size and its newest change together.
+            var (size, inside) = isDirectory ? Tally(entry.FullName, ct) : ((ulong)Math.Max(((FileInfo)entry).Length, 0), null);
+            DateTime touched = inside is { } newest && newest > entry.LastWriteTimeUtc ? newest : entry.LastWriteTimeUtc;
             if (nowUtc - touched < age)
             {
                 continue;
             }
-            ulong size = isDirectory ? Size(entry.FullName, ct) : (ulong)Math.Max(((FileInfo)entry).Length, 0);
             yield return new ContentEntry(entry.FullName, isDirectory, size, touched);
         }
+    }
+
+    /// <summary>The bytes of every file below <paramref name="path"/> and the newest change to anything there.</summary>
+    private static (ulong Bytes, DateTime? Newest) Tally(string path, CancellationToken ct)
+    {
+        ulong total = 0;
+        DateTime? newest = null;
+        foreach (FileSystemInfo entry in Walk(path, ct))
+        {
+            if (entry is FileInfo file)
+            {
+                total += (ulong)Math.Max(file.Length, 0);
+            }
+            if (newest is null || entry.LastWriteTimeUtc > newest)
+            {
+                newest = entry.LastWriteTimeUtc;
+            }
+        }
+        return (total, newest);
     }
 
     /// <summary>Every readable entry below <paramref name="path"/>, without going through links.</summary>
